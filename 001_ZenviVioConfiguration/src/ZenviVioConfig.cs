@@ -81,9 +81,7 @@ namespace ZenviVio.Configuration
         {
             try
             {
-                // Relative path, resolved against the current working directory rather than the
-                // program folder.
-                var fContent = File.ReadAllText(this.FileName);
+                var fContent = File.ReadAllText(Path.Combine(System.AppDomain.CurrentDomain.BaseDirectory, this.FileName));
                 var model = Toml.ToModel(Toml.Parse(fContent));
 
                 // A missing repo section throws here and skips the settings section entirely.

@@ -23,6 +23,14 @@ namespace ZenviVio.DataModel
 		Error = 4,
 		[EnumMember(Value = "done")]
 		Done = 5,
+		[EnumMember(Value = "waiting")]
+		Waiting = 6,
+		[EnumMember(Value = "attention_required")]
+		AttentionRequired = 7,
+		[EnumMember(Value = "rejected")]
+		Rejected = 8,
+		[EnumMember(Value = "failed")]
+		Failed = 9,
 		Unknow = 0
 	}
 

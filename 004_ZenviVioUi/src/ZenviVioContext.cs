@@ -201,7 +201,7 @@ namespace ZenviVioUi
                 {
                     Card = card.NodePath,
                     Authorization = ott,
-                    State = State.Pending
+                    State = State.New
                 };
 
                 _ = _client.Create(RepoPath.Combine(basePath, id), tx);
@@ -300,10 +300,10 @@ namespace ZenviVioUi
                     {
                         Reference = signature.NodePath
                     });
-                    // Signatures are marked Signing in memory first. They are written together
+                    // Signatures are marked Processing in memory first. They are written together
                     // with the new transaction in one batch, so both are stored together or
                     // neither is.
-                    signature.State = State.Signing;
+                    signature.State = State.Processing;
                 }
 
                 // The provider and description are taken from the first signature only. All
@@ -313,7 +313,7 @@ namespace ZenviVioUi
 
                 SignTransaction tx = new SignTransaction()
                 {
-                    State = State.Pending,
+                    State = State.New,
                     Authorization = ott,
                     Card = sigs[0].Card,
                     Description = sigs[0].Description,
@@ -573,15 +573,15 @@ namespace ZenviVioUi
                     }
                     // Order matters: the specific signature and transaction patterns are checked
                     // before the generic prefix branches, which would catch the same paths.
-                    if (change.TypeOfChange == ChangeType.Added && signatureMatch.Success)
+                    if (change.TypeOfChange == ChangeType.Creation && signatureMatch.Success)
                     {
                         OnNewSignature(change, signatureMatch);
                     }
-                    else if (change.TypeOfChange == ChangeType.Updated && signTransactionMatch.Success)
+                    else if (change.TypeOfChange == ChangeType.Update && signTransactionMatch.Success)
                     {
                         OnUpdateSignTransaction(change);
                     }
-                    else if (change.TypeOfChange == ChangeType.Updated && dataTransactionMatch.Success)
+                    else if (change.TypeOfChange == ChangeType.Update && dataTransactionMatch.Success)
                     {
                         OnUpdateDataTransaction(change);
                     }
@@ -593,7 +593,7 @@ namespace ZenviVioUi
                     {
                         MainModel.UpdateCards();
                         readersUpdated = true;
-                        if (change.TypeOfChange == ChangeType.Updated)
+                        if (change.TypeOfChange == ChangeType.Update)
                         {
                             OnCardChange(change);
                         }
@@ -731,7 +731,7 @@ namespace ZenviVioUi
             string nodePath = change.Subject;
             Signature? signature = _client?.Read<Signature>(nodePath);
 
-            if ((signature != null) && (signature.State == State.Pending))
+            if ((signature != null) && (signature.State == State.New))
             {
                 string cardId = signatureMatch.Groups["card"].Value;
 
@@ -751,7 +751,7 @@ namespace ZenviVioUi
         /// </summary>
         private bool OnNewSignature(Signature signature)
         {
-            if (signature.State != State.Pending)
+            if (signature.State != State.New)
             {
                 return true;
             }

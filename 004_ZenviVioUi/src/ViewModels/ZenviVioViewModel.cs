@@ -192,12 +192,12 @@ public class ZenviVioViewModel : ViewModelBase
 					MessageBox.Show("Brak możliwości założenia nowej karty!", "Błąd", MessageBoxButton.OK, MessageBoxImage.Hand);
 					return;
 				}
-				// New cards start unprotected and pending sync; the provider is referenced by
+				// New cards start in creation and out of sync; the provider is referenced by
 				// repository path built from its UI name.
 				Card node = new Card
 				{
-					Lcs = Lcs.NotProtected,
-					SyncStatus = SyncStatus.Pending,
+					Lcs = Lcs.Creation,
+					SyncStatus = SyncStatus.OutOfSync,
 					AccountData = new AccountData
 					{
 						AccountId = "0"

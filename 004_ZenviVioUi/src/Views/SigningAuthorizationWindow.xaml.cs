@@ -38,7 +38,7 @@ namespace ZenviVioUi.Views
                         Activate();
                         Focus();
                         break;
-                    case State.TransactionCanceled:
+                    case State.Cancelled:
                         MessageBox.Show(this, "Transakcja podpisu została anulowana", "Uwaga", MessageBoxButton.OK, MessageBoxImage.Warning );
                         break;
                     case State.Waiting:

@@ -1,0 +1,6 @@
+namespace ZenviVio.DataModel
+{
+	public class CaCertificate
+	{
+	}
+}
