@@ -85,7 +85,7 @@ namespace ZenviVioUi.Views
 
         private void TextBox_KeyDown(object sender, KeyEventArgs e)
         {
-            if( e.Key == Key.Return )
+            if( e.Key == System.Windows.Input.Key.Return )
             {
                 if( DataContext is VirtualCardViewModel model )
                 {

@@ -1,0 +1,26 @@
+using System;
+using System.Windows;
+using ZenviVioUi.Util;
+
+namespace ZenviVioUi.Views
+{
+    public partial class AboutWindow : Window
+    {
+        public AboutWindow()
+        {
+            this.ConfigureWindow(true);
+            InitializeComponent();
+        }
+
+        /// <summary>
+        /// Set once closed; a closed window cannot be shown again, so holders create a new one.
+        /// </summary>
+        public bool IsClosed { get; private set; } = false;
+
+        protected override void OnClosed(EventArgs e)
+        {
+            base.OnClosed(e);
+            IsClosed = true;
+        }
+    }
+}
