@@ -110,6 +110,8 @@ namespace ZenviVioUi.Views
             {
                 if( DataContext is SigningAuthorizationViewModel model )
                 {
+                    // A complete code enables the manual commit button.
+                    model.OttComplete = true;
                     // Without auto-accept, the code is committed only when completed with Enter;
                     // the command receives the model and the entered code as a pair.
                     if( model.AutoAcceptOtt || e.Enter )
