@@ -104,6 +104,12 @@ namespace ZenviVioUi.Views
 
         }
 
+        // The cancel runs once, through Window_Closing, which also keeps the Waiting rule.
+        private void CancelButton_Click(object sender, RoutedEventArgs e)
+        {
+            Close();
+        }
+
         private void ottInput_OnComplete(object sender, OttCompleteEventArgs e)
         {
             if( sender is OttInput input )
