@@ -27,7 +27,7 @@ namespace ZenviVio.Configuration
         /// Missing table or key yields false; a present non-boolean value throws
         /// InvalidCastException.
         /// </summary>
-        public bool Autostart => (bool)(_repoTbl?["Autostart"] ?? false);
+        public bool Autostart => (bool)((_repoTbl?.ContainsKey("Autostart") ?? false) ? _repoTbl["Autostart"] : false);
 
         /// <summary>
         /// Empty string when the repo table or its File key is missing.

@@ -109,6 +109,16 @@ MinMultisignVersion = '2.1'
         }
 
         [Fact]
+        public void AutostartWithoutKeyInRepoSectionIsFalse()
+        {
+            File.WriteAllText(_programFile, "[repo]\nFile = 'ZenviVioRepo.exe'\n");
+            var config = new ZenviVioConfig();
+            config.Load();
+
+            Assert.False(config.Autostart);
+        }
+
+        [Fact]
         public void RepoConfigReadsEndpointsAndThrowsOnMalformedFile()
         {
             var repo = new RepoConfig();
