@@ -100,6 +100,7 @@ namespace ZenviVio.RepoClient {
     public void Disconnect() {
       _poller?.StopAsync();
       _poller?.Dispose();
+      _poller = null;
       _subscriberMonitor?.Dispose();
       _rpcMonitor?.Dispose();
       _subscriber?.Disconnect(_subConnectionString);

@@ -11,6 +11,7 @@ namespace ZenviVio.RepoClient
         string _endpoint;
         NetMQMonitor? _monitor = null;
         Thread? _monitorThread = null;
+        int _starts = 0;
 
         public SocketMonitor(NetMQSocket socket, string endpoint)
         {
@@ -20,7 +21,10 @@ namespace ZenviVio.RepoClient
 
         public ISocketMonitor Start()
         {
-            _monitor = new NetMQMonitor(_socket, _endpoint, SocketEvents.All);
+            // The socket keeps the endpoint of an earlier start bound, so a start after Dispose
+            // binds the next one.
+            _monitor = new NetMQMonitor(_socket, _starts++ == 0 ? _endpoint : _endpoint + _starts, SocketEvents.All);
+            disposedValue = false;
             // Bounds each poll of the monitor loop, so a stop is noticed within about a second.
             _monitor.Timeout = TimeSpan.FromSeconds(1);
             _monitor.Connected += (s, e) => SocketEventHandler?.Invoke(ISocketMonitor.SocketEvent.Connected);
@@ -63,6 +67,7 @@ namespace ZenviVio.RepoClient
 
                     _monitorThread = null;
                 }
+                _monitor?.Dispose();
 
                 disposedValue = true;
             }

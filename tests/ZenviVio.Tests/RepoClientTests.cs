@@ -145,6 +145,16 @@ namespace ZenviVio.Tests
         }
 
         [Fact]
+        public void ClientJoinsAgainAfterDisconnect()
+        {
+            Client.Disconnect();
+            Client.Connect();
+
+            _repo.Changes.Clear();
+            Assert.True(RepoFixture.WaitFor(() => Client.Patch("/readers/2", new Reader { Card = "" }) != null && !_repo.Changes.IsEmpty));
+        }
+
+        [Fact]
         public async Task ReplyThatNeverComesThrowsAndTheNextCallGoesThroughOnANewSocket()
         {
             using var router = new RouterSocket();
