@@ -89,7 +89,7 @@ namespace ZenviVioUi.ViewModels
             {
                 // Opening the view that matches the OS bitness lets a 32-bit process on 64-bit
                 // Windows read the 64-bit uninstall entries.
-                var baseKey = System.Environment.Is64BitOperatingSystem 
+                using var baseKey = System.Environment.Is64BitOperatingSystem 
                     ? RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64)
                     : RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
 

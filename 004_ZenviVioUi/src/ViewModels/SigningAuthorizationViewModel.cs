@@ -219,6 +219,7 @@ public class SigningAuthorizationViewModel : ViewModelBase
 			// closes as Rejected, other states close with their own state.
 			if (State != State.AttentionRequired)
 			{
+				_autoCommitTimer?.Stop();
 				State errorState = ((State == State.New) ? State.Rejected : State);
 				Error error = null;
 				if (State == State.Error && _signTransaction != null)
