@@ -35,9 +35,13 @@ namespace ZenviVio.Tests
             Client.SubscriberHandler += Changes.Enqueue;
             Client.RpcMonitor.SocketEventHandler += RpcEvents.Enqueue;
             Client.Connect();
-            // A subscription takes a moment to reach the publisher: write until a notice comes.
-            Assert.True(WaitFor(() => Client.Patch("/readers/2", new Reader { Card = "" }) != null && !Changes.IsEmpty));
+            Assert.True(WriteUntilNoticed());
         }
+
+        /// <summary>
+        /// A subscription takes a moment to reach the publisher: write until a notice comes.
+        /// </summary>
+        public bool WriteUntilNoticed() => WaitFor(() => Client.Patch("/readers/2", new Reader { Card = "" }) != null && !Changes.IsEmpty);
 
         public static bool WaitFor(Func<bool> condition)
         {
@@ -151,7 +155,7 @@ namespace ZenviVio.Tests
             Client.Connect();
 
             _repo.Changes.Clear();
-            Assert.True(RepoFixture.WaitFor(() => Client.Patch("/readers/2", new Reader { Card = "" }) != null && !_repo.Changes.IsEmpty));
+            Assert.True(_repo.WriteUntilNoticed());
         }
 
         [Fact]
