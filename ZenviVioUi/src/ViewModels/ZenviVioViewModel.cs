@@ -21,7 +21,7 @@ public class ZenviVioViewModel : ViewModelBase
 {
 	private static readonly NLog.Logger Logger = NLog.LogManager.GetCurrentClassLogger();
 
-	private TryMenuViewModel _trayMenu;
+	private TrayMenuViewModel _trayMenu;
 
 	private Provider _selectedProvider;
 
@@ -57,7 +57,7 @@ public class ZenviVioViewModel : ViewModelBase
 		}
 	}
 
-	public TryMenuViewModel TrayMenu
+	public TrayMenuViewModel TrayMenu
 	{
 		get
 		{
@@ -308,7 +308,7 @@ public class ZenviVioViewModel : ViewModelBase
 	public ZenviVioViewModel(IZenviVioContext ctx)
 		: base(ctx)
 	{
-		_trayMenu = new TryMenuViewModel(ctx);
+		_trayMenu = new TrayMenuViewModel(ctx);
 		_settings = new SettingsViewModel(ctx);
 	}
 

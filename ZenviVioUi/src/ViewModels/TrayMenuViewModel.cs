@@ -8,7 +8,7 @@ namespace ZenviVioUi.ViewModels;
 /// <summary>
 /// Chooses the tray icon and tooltip for the application state.
 /// </summary>
-public class TryMenuViewModel : ViewModelBase
+public class TrayMenuViewModel : ViewModelBase
 {
 	private ZenviVioState _state;
 
@@ -54,7 +54,7 @@ public class TryMenuViewModel : ViewModelBase
 		}
 	}
 
-	public TryMenuViewModel(IZenviVioContext ctx)
+	public TrayMenuViewModel(IZenviVioContext ctx)
 		: base(ctx)
 	{
 		// All icons are loaded once from application resources; Unknown reuses the
