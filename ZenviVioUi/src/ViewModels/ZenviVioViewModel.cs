@@ -178,7 +178,7 @@ public class ZenviVioViewModel : ViewModelBase
 	{
 		CommandAction = delegate(object o)
 		{
-			if (new AddWirtualCardWindow
+			if (new AddVirtualCardWindow
 			{
 				DataContext = this,
 				Owner = (o as Window)

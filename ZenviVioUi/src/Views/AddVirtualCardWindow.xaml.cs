@@ -3,9 +3,9 @@ using ZenviVioUi.Util;
 
 namespace ZenviVioUi.Views
 {
-    public partial class AddWirtualCardWindow : Window
+    public partial class AddVirtualCardWindow : Window
     {
-        public AddWirtualCardWindow()
+        public AddVirtualCardWindow()
         {            
             this.ConfigureWindow(false);
             InitializeComponent();
