@@ -2,7 +2,7 @@ using System.Collections.Generic;
 
 namespace ZenviVio.RepoClient {
   public interface IBatch {
-    List<object> Requestes { get; }
+    List<object> Requests { get; }
     bool ReadOnly { get; }
     void CollectResponse(GenericResponse response);
     IBatch AppendCreate<T>(string path, T data) where T : class;
@@ -20,7 +20,7 @@ namespace ZenviVio.RepoClient {
       _ids = ids;
     }
 
-    public List<object> Requestes { get; } = new List<object>();
+    public List<object> Requests { get; } = new List<object>();
 
     /// <summary>
     /// True while the batch holds no write.
@@ -41,7 +41,7 @@ namespace ZenviVio.RepoClient {
 
     private IBatch Append<T>(RepoCommand method, string path, T data) {
       var cmd = new CommandData<T> { Subject = path, Data = data };
-      Requestes.Add(new Request<T>(method, cmd, _ids.GetNextId().ToString()));
+      Requests.Add(new Request<T>(method, cmd, _ids.GetNextId().ToString()));
       ReadOnly = false;
       return this;
     }

@@ -37,7 +37,7 @@ namespace ZenviVio.RepoClient {
     public IBatch StartBatch() => new Batch(this);
 
     public void ExecuteBatch(IBatch batch) {
-      var txt = JsonSerializer.Serialize(batch.Requestes, _options);
+      var txt = JsonSerializer.Serialize(batch.Requests, _options);
       var txt_rspns = CallRaw(txt);
       var rspns = JsonSerializer.Deserialize<GenericResponse[]>(txt_rspns, _options);
       if (rspns == null || rspns.Length == 0) {

@@ -288,7 +288,7 @@ namespace ZenviVioUi
                 if (_client == null)
                     return null;
                 // Returns null when nothing is selected, so no empty transaction is ever created.
-                var sigs = signVm.SeletcedSignatures;
+                var sigs = signVm.SelectedSignatures;
                 if (sigs.Length == 0)
                     return null;
 

@@ -17,7 +17,7 @@ namespace ZenviVioUi.ViewModels
         private const string Pkcs11FileName = "ZenviVioP11.dll";
         private const string MinidriverFileName = "ZenviVioMD.dll";
         private const string LicenceFileName = "Licencja CryptoCard Suite.pdf";
-        private const string UnistallPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
+        private const string UninstallPath = @"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall";
         private const string DisplayName = "DisplayName";
         private const string InstallLocation = "InstallLocation";
         private const string ZenviVioName = "CryptoCard ZenviVio";
@@ -81,7 +81,7 @@ namespace ZenviVioUi.ViewModels
         }
 
         /// <summary>
-        /// Returns Minidriver path from registry entry. Nevertheless it might differ from currently curerntly loaded MD (if user runs both MSI and PKCS11-only installation).
+        /// Returns Minidriver path from registry entry. Nevertheless it might differ from the currently loaded MD (if user runs both MSI and PKCS11-only installation).
         /// </summary>
         private string GetMinidriverPath()
         {
@@ -93,7 +93,7 @@ namespace ZenviVioUi.ViewModels
                     ? RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry64)
                     : RegistryKey.OpenBaseKey(RegistryHive.LocalMachine, RegistryView.Registry32);
 
-                using( RegistryKey subKey = baseKey.OpenSubKey(UnistallPath) )
+                using( RegistryKey subKey = baseKey.OpenSubKey(UninstallPath) )
                 {
                     // Returns the InstallLocation of the first entry whose DisplayName equals
                     // ZenviVioName under a culture-sensitive comparison.

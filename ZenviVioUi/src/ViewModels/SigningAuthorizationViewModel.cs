@@ -135,7 +135,7 @@ public class SigningAuthorizationViewModel : ViewModelBase
 		}
 	}
 
-	public Signature[] SeletcedSignatures
+	public Signature[] SelectedSignatures
 	{
 		get
 		{
@@ -226,7 +226,7 @@ public class SigningAuthorizationViewModel : ViewModelBase
 				{
 					error = _signTransaction.Error;
 				}
-				Ctx.CloseSignTransaction(SeletcedSignatures, _signTransaction, errorState, error);
+				Ctx.CloseSignTransaction(SelectedSignatures, _signTransaction, errorState, error);
 			}
 		}
 	};
