@@ -37,13 +37,13 @@ namespace ZenviVio.RepoClient {
     public IBatch StartBatch() => new Batch(this);
 
     public void ExecuteBatch(IBatch batch) {
-      var txt = JsonSerializer.Serialize(batch.Requests, _options);
-      var txt_rspns = CallRaw(txt);
-      var rspns = JsonSerializer.Deserialize<GenericResponse[]>(txt_rspns, _options);
-      if (rspns == null || rspns.Length == 0) {
+      var jsonRequest = JsonSerializer.Serialize(batch.Requests, _options);
+      var jsonRsp = CallRaw(jsonRequest);
+      var responses = JsonSerializer.Deserialize<GenericResponse[]>(jsonRsp, _options);
+      if (responses == null || responses.Length == 0) {
         throw new RepoException("No response received!");
       }
-      foreach (var item in rspns) {
+      foreach (var item in responses) {
         // In a read-only batch, failed items are skipped. Otherwise the first error stops the
         // batch, and earlier items have already been collected.
         if (!batch.ReadOnly && item.Error != null) {

@@ -69,7 +69,7 @@ namespace ZenviVioUi
                 var cards = _client.GetCards();
                 // Snapshot of the previous provider list, taken before Clear, so each provider's
                 // old Disconnected flag can be compared with the new one.
-                var disconnectedProviders = MainModel.Providers.ToArray();
+                var previousProviders = MainModel.Providers.ToArray();
 
                 MainModel.Providers.Clear();
                 MainModel.SelectedProvider = null;
@@ -83,12 +83,12 @@ namespace ZenviVioUi
                         MainModel.SelectedProvider = provider;
                     }
 
-                    var disconnected = disconnectedProviders.FirstOrDefault(di => di.NodePath.CompareTo(provider.NodePath) == 0);
+                    var previous = previousProviders.FirstOrDefault(p => p.NodePath.CompareTo(provider.NodePath) == 0);
 
                     // Only a provider that was known before and has just gone from disconnected to
                     // connected triggers a sync check of its cards. A provider seen for the first
                     // time does not.
-                    if (disconnected != null && disconnected.Disconnected != provider.Disconnected && !provider.Disconnected)
+                    if (previous != null && previous.Disconnected != provider.Disconnected && !provider.Disconnected)
                     {
                         // Where is never null, so the null check below always passes. An empty
                         // result just skips the loop.

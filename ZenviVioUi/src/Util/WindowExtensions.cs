@@ -8,10 +8,10 @@ namespace ZenviVioUi.Util
         /// Windows opened from the tray (true) show in the taskbar; dialogs (false) start topmost
         /// and stay out of it. Both open centred on the screen.
         /// </summary>
-        public static void ConfigureWindow(this Window window, bool flag)
+        public static void ConfigureWindow(this Window window, bool showInTaskbar)
         {
-            window.ShowInTaskbar = flag;
-            window.Topmost = !flag;
+            window.ShowInTaskbar = showInTaskbar;
+            window.Topmost = !showInTaskbar;
             window.WindowStartupLocation = WindowStartupLocation.CenterScreen;
         }
     }

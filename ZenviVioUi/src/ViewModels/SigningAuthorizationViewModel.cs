@@ -139,12 +139,12 @@ public class SigningAuthorizationViewModel : ViewModelBase
 	{
 		get
 		{
-			List<Signature> list = new List<Signature>();
+			List<Signature> selected = new List<Signature>();
 			foreach (SignatureViewModel signature in Signatures)
 			{
-				list.Add(signature.Raw);
+				selected.Add(signature.Raw);
 			}
-			return list.ToArray();
+			return selected.ToArray();
 		}
 	}
 
@@ -179,7 +179,7 @@ public class SigningAuthorizationViewModel : ViewModelBase
 				{
 					if (array[1] is string ott)
 					{
-						string ott2 = "";
+						string authorization = "";
 						ott.Replace(" ", "");
 						if (!ShowOtt)
 						{
@@ -189,20 +189,20 @@ public class SigningAuthorizationViewModel : ViewModelBase
 						// A cached session code for the card takes precedence over what was typed.
 						if (Ctx.HasOttCached(signingAuthorizationViewModel._card, out var cachedOtt))
 						{
-							ott2 = cachedOtt;
+							authorization = cachedOtt;
 						}
 						else
 						{
-							ott2 = ott.Replace(" ", "");
+							authorization = ott.Replace(" ", "");
 						}
 						// With multi-sign on, the plain code is cached for later requests on this
 						// card and sent with the "STT" prefix.
 						if (MultiSign)
 						{
-							Ctx.CacheOtt(_card, ott2);
-							ott2 = "STT" + ott2;
+							Ctx.CacheOtt(_card, authorization);
+							authorization = "STT" + authorization;
 						}
-						_signTransaction = Ctx.CreateSignTransaction(signingAuthorizationViewModel, ott2);
+						_signTransaction = Ctx.CreateSignTransaction(signingAuthorizationViewModel, authorization);
 						SyncTransactionInProgress = true;
 					}
 				}
@@ -237,7 +237,7 @@ public class SigningAuthorizationViewModel : ViewModelBase
 		_keyId = signature.KeyId;
 		_card = signature.Card;
 		// Must run before MultiSign is set below, since MultiSign reads _multiSignEnabled.
-		IsMultisignEnabled();
+		UpdateMultiSignEnabled();
 		Signatures.Add(new SignatureViewModel(ctx, signature));
 		// With a cached code the entry is hidden and the request commits itself when the countdown
 		// reaches zero.
@@ -272,9 +272,9 @@ public class SigningAuthorizationViewModel : ViewModelBase
 				CommitOttCommand.Execute(new object[2] { this, "" });
 			}
 		}
-		catch (Exception arg)
+		catch (Exception ex)
 		{
-			Logger.Error(arg);
+			Logger.Error(ex);
 		}
 	}
 
@@ -292,8 +292,8 @@ public class SigningAuthorizationViewModel : ViewModelBase
 		{
 			return false;
 		}
-		int num = base.Ctx.GetMaxHashCountByCard(signature.Card);
-		if (Signatures.Count >= num)
+		int maxHashCount = base.Ctx.GetMaxHashCountByCard(signature.Card);
+		if (Signatures.Count >= maxHashCount)
 		{
 			return false;
 		}
@@ -324,22 +324,22 @@ public class SigningAuthorizationViewModel : ViewModelBase
 		{
 			return false;
 		}
-		bool flag = signTransaction.State == State.Error && signTransaction.Error.Code == 7;
-		bool flag2 = signTransaction.State == State.Error && (signTransaction.Error.Code == 9 || signTransaction.Error.Code == 1);
+		bool notAuthorized = signTransaction.State == State.Error && signTransaction.Error.Code == 7;
+		bool ottRejected = signTransaction.State == State.Error && (signTransaction.Error.Code == 9 || signTransaction.Error.Code == 1);
 		// On error codes 9 or 1 the cached code for the card is cleared so the next request asks
 		// for a code again.
-		if (Ctx.HasOttCached(_card, out var _) && flag2)
+		if (Ctx.HasOttCached(_card, out var _) && ottRejected)
 		{
 			Ctx.CacheOtt(_card, "");
 		}
-		if (flag)
+		if (notAuthorized)
 		{
 			// Code 7 hides the code entry; codes 9 or 1 show it again when it was hidden.
 			ShowOtt = false;
 			UpdateSignatures(signTransaction);
 			OnPropertyChanged("Signatures");
 		}
-		else if (!ShowOtt && flag2)
+		else if (!ShowOtt && ottRejected)
 		{
 			ShowOtt = true;
 		}
@@ -359,7 +359,7 @@ public class SigningAuthorizationViewModel : ViewModelBase
 		return true;
 	}
 
-	private void IsMultisignEnabled()
+	private void UpdateMultiSignEnabled()
 	{
 		try
 		{
@@ -378,9 +378,9 @@ public class SigningAuthorizationViewModel : ViewModelBase
 			Provider provider = allProviders.FirstOrDefault((Provider v) => v.Name.CompareTo("mSzafir") == 0);
 			if (provider != null)
 			{
-				Version left = new Version(Ctx.AppConfig.Settings.MinMultisignVersion);
-				Version left2 = new Version(provider.Version);
-				_multiSignEnabled = left2 >= left;
+				Version minVersion = new Version(Ctx.AppConfig.Settings.MinMultisignVersion);
+				Version providerVersion = new Version(provider.Version);
+				_multiSignEnabled = providerVersion >= minVersion;
 			}
 		}
 		catch (Exception ex)

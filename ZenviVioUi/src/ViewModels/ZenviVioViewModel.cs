@@ -186,15 +186,15 @@ public class ZenviVioViewModel : ViewModelBase
 			{
 				// An empty id or no selected provider aborts creation with an error message and no
 				// card is written.
-				string text = Ctx.GenerateNewId("/cards");
-				if (SelectedProvider == null || string.IsNullOrEmpty(text))
+				string id = Ctx.GenerateNewId("/cards");
+				if (SelectedProvider == null || string.IsNullOrEmpty(id))
 				{
 					MessageBox.Show("Brak możliwości założenia nowej karty!", "Błąd", MessageBoxButton.OK, MessageBoxImage.Hand);
 					return;
 				}
 				// New cards start in creation and out of sync; the provider is referenced by
 				// repository path built from its UI name.
-				Card node = new Card
+				Card card = new Card
 				{
 					Lcs = Lcs.Creation,
 					SyncStatus = SyncStatus.OutOfSync,
@@ -204,7 +204,7 @@ public class ZenviVioViewModel : ViewModelBase
 					},
 					Provider = "/providers/" + SelectedProvider.UiName
 				};
-				Ctx.CreateCard(RepoPath.Combine("/cards", text), node);
+				Ctx.CreateCard(RepoPath.Combine("/cards", id), card);
 			}
 		}
 	};
@@ -324,30 +324,30 @@ public class ZenviVioViewModel : ViewModelBase
 	{
 		try
 		{
-			List<Card> list = new List<Card>(Ctx.GetAllCards());
-			List<VirtualCardViewModel> list2 = new List<VirtualCardViewModel>();
+			List<Card> cards = new List<Card>(Ctx.GetAllCards());
+			List<VirtualCardViewModel> removedCards = new List<VirtualCardViewModel>();
 			// Removals are collected and applied after the loop because the collection cannot
 			// change while enumerated.
 			foreach (VirtualCardViewModel virtualCard in VirtualCards)
 			{
-				Card card = list.Where((Card v) => v.NodePath == virtualCard.NodePath).FirstOrDefault();
+				Card card = cards.Where((Card v) => v.NodePath == virtualCard.NodePath).FirstOrDefault();
 				if (card == null)
 				{
-					list2.Add(virtualCard);
+					removedCards.Add(virtualCard);
 					continue;
 				}
 				virtualCard.Update(card);
 				// Removing matched cards leaves only the ones without a view model, which are
 				// added next.
-				list.Remove(card);
+				cards.Remove(card);
 			}
-			foreach (Card item in list)
+			foreach (Card newCard in cards)
 			{
-				VirtualCards.Add(new VirtualCardViewModel(Ctx, item));
+				VirtualCards.Add(new VirtualCardViewModel(Ctx, newCard));
 			}
-			foreach (VirtualCardViewModel item2 in list2)
+			foreach (VirtualCardViewModel removedCard in removedCards)
 			{
-				VirtualCards.Remove(item2);
+				VirtualCards.Remove(removedCard);
 			}
 			OnPropertyChanged("VirtualCards");
 		}
