@@ -376,7 +376,7 @@ namespace ZenviVioUi
                     // Error code 7 turns a signature into Failed instead of Error.
                     // OnUpdateSignTransaction uses the same code to decide that a transaction is
                     // final.
-                    if ((v.Item2.Error != null) && (v.Item2.Error.Code == 7))
+                    if ((v.Item2.Error != null) && (v.Item2.Error.Code == SigningTransactionErrorCode.NotAuthorized))
                     {
                         v.Item2.State = State.Failed;
                     }
@@ -677,7 +677,7 @@ namespace ZenviVioUi
             // Final states: Done, Failed, or Error with code 7. Any other Error leaves the
             // transaction in place and does not finish it.
             bool needFinishTransaction = (transaction.State == State.Done) || (transaction.State == State.Failed) ||
-                ((transaction.State == State.Error) && (transaction.Error.Code == 7));
+                ((transaction.State == State.Error) && (transaction.Error.Code == SigningTransactionErrorCode.NotAuthorized));
             bool processed = false;
 
             if (!_signatureAuthWindow?.IsClosed ?? false)

@@ -108,7 +108,7 @@ public class SignatureViewModel : ViewModelBase, IAddressableElement
 		_error = sr.Error;
 		// The signature state is copied only for AttentionRequired or error code 7; other
 		// transaction states leave it unchanged.
-		if (signTransaction.State == State.AttentionRequired || (signTransaction.State == State.Error && signTransaction.Error.Code == 7))
+		if (signTransaction.State == State.AttentionRequired || (signTransaction.State == State.Error && signTransaction.Error.Code == SigningTransactionErrorCode.NotAuthorized))
 		{
 			_signature.State = signTransaction.State;
 		}

@@ -324,8 +324,8 @@ public class SigningAuthorizationViewModel : ViewModelBase
 		{
 			return false;
 		}
-		bool notAuthorized = signTransaction.State == State.Error && signTransaction.Error.Code == 7;
-		bool ottRejected = signTransaction.State == State.Error && (signTransaction.Error.Code == 9 || signTransaction.Error.Code == 1);
+		bool notAuthorized = signTransaction.State == State.Error && signTransaction.Error.Code == SigningTransactionErrorCode.NotAuthorized;
+		bool ottRejected = signTransaction.State == State.Error && (signTransaction.Error.Code == SigningTransactionErrorCode.OTTCodeExpired || signTransaction.Error.Code == SigningTransactionErrorCode.WrongOTT);
 		// On error codes 9 or 1 the cached code for the card is cleared so the next request asks
 		// for a code again.
 		if (Ctx.HasOttCached(_card, out var _) && ottRejected)
@@ -375,7 +375,7 @@ public class SigningAuthorizationViewModel : ViewModelBase
 			{
 				return;
 			}
-			Provider provider = allProviders.FirstOrDefault((Provider v) => v.Name.CompareTo("mSzafir") == 0);
+			Provider provider = allProviders.FirstOrDefault((Provider v) => v.Name.CompareTo(Provider.MSzafirName) == 0);
 			if (provider != null)
 			{
 				Version minVersion = new Version(Ctx.AppConfig.Settings.MinMultisignVersion);
