@@ -79,7 +79,7 @@ namespace ZenviVio.RepoClient {
 
       _socket = new RequestSocket(_rpcConnectionString);
       // Created unconnected; Connect attaches it and subscribes to every topic.
-      _subscriber = new SubscriberSocket((string)null);
+      _subscriber = new SubscriberSocket();
       _subscriber.ReceiveReady += _subscriber_ReceiveReady;
 
       _rpcMonitor = new SocketMonitor(_socket, "inproc://#RpcMonitor");
@@ -148,8 +148,7 @@ namespace ZenviVio.RepoClient {
       // If References is missing, the returned array is empty; the raw response text is returned
       // either way.
       if (rsp.Result.References is JsonElement element) {
-        var rsa = JsonUtil.GetReferences(element);
-        refs.AddRange(rsa);
+        refs.AddRange(JsonUtil.GetReferences(element));
         return (jsonRsp, refs.ToArray());
       }
 

@@ -85,7 +85,7 @@ public class SignatureViewModel : ViewModelBase, IAddressableElement
 	{
 		CommandAction = delegate(object o)
 		{
-			if (o is object[] array && array.Length == 2 && array[0] is Window { } window && array[1] is SignatureViewModel signatureViewModel)
+			if (o is object[] array && array.Length == 2 && array[0] is Window window && array[1] is SignatureViewModel signatureViewModel)
 			{
 				SignatureDetailsWindow signatureDetailsWindow = new SignatureDetailsWindow();
 				signatureDetailsWindow.Owner = window;

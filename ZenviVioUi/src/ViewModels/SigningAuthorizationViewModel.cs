@@ -179,8 +179,7 @@ public class SigningAuthorizationViewModel : ViewModelBase
 				{
 					if (array[1] is string ott)
 					{
-						string authorization = "";
-						ott.Replace(" ", "");
+						string authorization;
 						if (!ShowOtt)
 						{
 							_autoCommitTimer?.Stop();
