@@ -19,7 +19,7 @@ namespace ZenviVio.DataModel
 		/// which JSON field binds here.
 		/// </summary>
 		[JsonPropertyName("lenght")]
-		public int Lenght { get; set; }
+		public int Length { get; set; }
 
 		[JsonPropertyName("publicExponent")]
 		public string PublicExponent { get; set; }
