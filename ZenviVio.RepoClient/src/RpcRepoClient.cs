@@ -77,7 +77,7 @@ namespace ZenviVio.RepoClient {
       _rpcConnectionString = rpcConnectionString;
       _subConnectionString = subConnectionString;
 
-      _socket = new RequestSocket(_rpcConnectionString);
+      _socket = new RequestSocket();
       // Created unconnected; Connect attaches it and subscribes to every topic.
       _subscriber = new SubscriberSocket();
       _subscriber.ReceiveReady += _subscriber_ReceiveReady;
@@ -91,6 +91,8 @@ namespace ZenviVio.RepoClient {
       _subscriber.Connect(_subConnectionString);
       _subscriber.Subscribe("");
       _rpcMonitor.Start();
+      // Connected only once its monitor is attached, which reports nothing that came before.
+      _socket.Connect(_rpcConnectionString);
       _subscriberMonitor.Start();
       // The poller raises ReceiveReady on its own thread, so listeners run there.
       _poller = new NetMQPoller { _subscriber };
@@ -104,6 +106,7 @@ namespace ZenviVio.RepoClient {
       _subscriberMonitor?.Dispose();
       _rpcMonitor?.Dispose();
       _subscriber?.Disconnect(_subConnectionString);
+      _socket?.Disconnect(_rpcConnectionString);
     }
 
     private void _subscriber_ReceiveReady(object sender, NetMQSocketEventArgs e) {

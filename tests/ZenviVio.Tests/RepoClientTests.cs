@@ -16,7 +16,8 @@ namespace ZenviVio.Tests
 {
     /// <summary>
     /// The stand-in service with the shipped seed, and a client joined to it as the tray program
-    /// joins it: addresses from run.toml, handlers hooked before Connect.
+    /// joins it: addresses from run.toml, handlers hooked before Connect, which comes a moment
+    /// later, as on the tray's first start.
     /// </summary>
     public sealed class RepoFixture : IDisposable
     {
@@ -34,6 +35,7 @@ namespace ZenviVio.Tests
             Client.Initialize(config.TcpRpcAddress, config.TcpBroadcastAddress);
             Client.SubscriberHandler += Changes.Enqueue;
             Client.RpcMonitor.SocketEventHandler += RpcEvents.Enqueue;
+            Thread.Sleep(200);
             Client.Connect();
             Assert.True(WriteUntilNoticed());
         }
@@ -157,7 +159,15 @@ namespace ZenviVio.Tests
             _repo.Changes.Clear();
             Assert.True(_repo.WriteUntilNoticed());
         }
+    }
 
+    /// <summary>
+    /// A client of its own, joined while the fixture's client is not, since both would bind the
+    /// same monitor endpoint.
+    /// </summary>
+    [Collection(EnvironmentCollection.Name)]
+    public class UnansweredCallTests
+    {
         [Fact]
         public async Task ReplyThatNeverComesThrowsAndTheNextCallGoesThroughOnANewSocket()
         {
@@ -165,6 +175,7 @@ namespace ZenviVio.Tests
             var port = router.BindRandomPort("tcp://127.0.0.1");
             using var client = new RpcRepoClient();
             client.Initialize($"tcp://127.0.0.1:{port}", $"tcp://127.0.0.1:{port}");
+            client.Connect();
 
             Assert.Throws<RepoException>(() => client.CallRaw("first"));
             var second = Task.Run(() => client.CallRaw("second"));
